@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Dravario.FLIM;
 using Dravario.FLIM.Fit;
+using VelbeTia.Models;
 
 namespace VelbeTia.Services
 {

@@ -3,7 +3,6 @@ using Avalonia;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
 using Dravario.Base.Histogram;
-using Dravario.UI.Histogram;
 using Dravario.UI.Utils;
 
 namespace VelbeTia.Services

@@ -19,9 +19,9 @@ public interface IPreviewSession
     double Gamma { get; set; }
     PhotonratStyleColor[] Palette { get; set; } // lifetime palette
     VelbeTia.Models.Estimator Estimator { get; set; }
-    (double Min, double Max) Gate { get; set; }               // ns
+    (double Min, double Max) Gate { get; set; }               // channels
     bool GateIntensity { get; set; }
-    (double Min, double Max) LifetimeRange { get; set; }      // ns
+    (double Min, double Max) LifetimeRange { get; set; }      // channels
     (double Min, double Max) FitTauRange { get; set; }        // ns
     /// <summary>
     /// Nullable, unlike Palette; a null value means no 2D palette is set.

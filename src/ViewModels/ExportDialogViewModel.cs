@@ -65,7 +65,7 @@ public partial class ExportDialogViewModel : ViewModelBase
     /// </summary>
     private ExportLayers SelectedLayers() =>
         (ExportIntensity ? ExportLayers.Intensity : 0)
-      | (ExportLifetime ? ExportLayers.Lifetime : 0)
+      | (ExportLifetime ? ExportLayers.LifetimeNs : 0)
       | (ExportComposite ? ExportLayers.Composite : 0);
 
     /// <summary>

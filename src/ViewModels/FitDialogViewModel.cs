@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Photonscore.Tiff;
+using Dravario.Tiff;
 using VelbeTia.Models;
 using VelbeTia.Services;
 
