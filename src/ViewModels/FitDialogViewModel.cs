@@ -19,7 +19,7 @@ namespace VelbeTia.ViewModels
         private FitResult? _result;
         private CancellationTokenSource? _cts;
 
-        [ObservableProperty] private bool _isBusy;
+        [ObservableProperty, NotifyPropertyChangedFor(nameof(CanExport))] private bool _isBusy;
         [ObservableProperty, NotifyPropertyChangedFor(nameof(CanExport))] private bool _hasResult;
         [ObservableProperty] private double _progress;
         [ObservableProperty] private int _cachedCount;

@@ -102,10 +102,11 @@ public partial class MainViewModel : ViewModelBase
             StatusText = "";
             return;
         }
+        var length = _session.FileDuration.TotalSeconds;
         var from = _session.Offset.TotalSeconds;
-        var to = from + _session.Duration.TotalSeconds;
+        var to = Math.Min(length, from + _session.Duration.TotalSeconds);
         StatusText = FormattableString.Invariant(
-            $"{_session.PhotonCount:N0} photons · {from:0.###}–{to:0.###} s of {_session.FileDuration.TotalSeconds:0.###} s");
+            $"{_session.PhotonCount:N0} photons · {from:0.###}–{to:0.###} s of {length:0.###} s");
     }
 
     [RelayCommand]

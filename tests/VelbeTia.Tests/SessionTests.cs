@@ -214,7 +214,8 @@ public class SessionTests
     public async Task A_fit_result_fills_the_fit_data_and_bitmap_until_cleared()
     {
         await Open(binning: 64);
-        var result = await Ioc.Default.GetRequiredService<IFitService>().FitCurrentFrameAsync(1, 50);
+        var fit = Ioc.Default.GetRequiredService<IFitService>();
+        var result = await fit.FitCurrentFrameAsync(1, 50);
         Assert.NotNull(result);
         try
         {
@@ -234,6 +235,7 @@ public class SessionTests
         {
             Session.DisplayMode = DisplayMode.Lifetime;
             Session.SetFitResult(null!);
+            fit.ClearCache();   // else the next file raises the pending fit cache prompt
         }
         Assert.Null(Session.FitTauNsData);
         Assert.Same(Session.LifetimeBitmap, Session.FitBitmap);

@@ -20,7 +20,7 @@ public static class BuildInfo
     public static string Hash => Metadata("Hash")
         ?? (Informational.IndexOf('+') is var i and >= 0 ? Informational[(i + 1)..] : "unknown");
     public static string Time => File.Exists(Asm.Location)
-        ? File.GetLastWriteTimeUtc(Asm.Location).ToString("yyyy-MM-dd HH:mm:ss 'UTC'") : "unknown";
+        ? File.GetLastWriteTimeUtc(Asm.Location).ToString("yyyy-MM-dd HH:mm:ss") : "unknown";
 
     private static string? Metadata(string key) => Asm.GetCustomAttributes<AssemblyMetadataAttribute>()
         .FirstOrDefault(a => a.Key == key && !string.IsNullOrEmpty(a.Value))?.Value;
