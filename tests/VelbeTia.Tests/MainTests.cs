@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
@@ -19,16 +18,7 @@ public class MainTests
     private static ISettingsService Settings => Ioc.Default.GetRequiredService<ISettingsService>();
     private static T Create<T>() => ActivatorUtilities.CreateInstance<T>(Ioc.Default);
 
-    private static async Task Until(Func<bool> done, int timeoutMs = 30000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(sw.ElapsedMilliseconds < timeoutMs, "timed out");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-    }
+    private static Task Until(Func<bool> done, int timeoutMs = 30000) => Wait.Until(done, timeoutMs);
 
     /// <summary>Makes a change and waits until the session's open or render it started has been published.</summary>
     private static async Task Settled(Action change)

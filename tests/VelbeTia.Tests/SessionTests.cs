@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using BitMiracle.LibTiff.Classic;
@@ -17,16 +16,8 @@ public class SessionTests
     private static readonly TimeSpan Whole = TimeSpan.FromMilliseconds(100);
 
     /// <summary>Runs the UI jobs until the session has come to rest (the histograms push their windows after each update).</summary>
-    private static async Task Settle(Func<bool>? done = null)
-    {
-        var sw = Stopwatch.StartNew();
-        while (Session.IsBusy || !(done?.Invoke() ?? true))
-        {
-            Assert.True(sw.ElapsedMilliseconds < 30000, "timed out");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-    }
+    private static Task Settle(Func<bool>? done = null)
+        => Wait.Until(() => !Session.IsBusy && (done?.Invoke() ?? true));
 
     /// <summary>Opens a fresh synthetic file at identity orientation, the given binning, no intensity gate, whole file in view.</summary>
     private static async Task<string> Open(int binning = 8, int durationMs = 100)

@@ -1,5 +1,7 @@
 using Avalonia;
+using System.Diagnostics;
 using Avalonia.Headless;
+using Avalonia.Threading;
 using VelbeTia.Tests;
 using Xunit;
 
@@ -20,5 +22,21 @@ public static class TestApp
         return AppBuilder.Configure<App>()
             .UseSkia()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    }
+}
+
+public static class Wait
+{
+    /// <summary>Runs the UI jobs until <paramref name="done"/> holds; fails after the timeout.</summary>
+    public static async Task Until(Func<bool> done, int timeoutMs = 30000)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(sw.ElapsedMilliseconds < timeoutMs, "timed out");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        Dispatcher.UIThread.RunJobs();
     }
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using Avalonia;
 using Avalonia.Controls;
@@ -27,17 +26,7 @@ public class UiTests
     private static MainViewModel Main => Ioc.Default.GetRequiredService<MainViewModel>();
     private static IPreviewSession Session => Ioc.Default.GetRequiredService<IPreviewSession>();
 
-    private static async Task Until(Func<bool> done, int timeoutMs = 30000)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(sw.ElapsedMilliseconds < timeoutMs, "timed out");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-        Dispatcher.UIThread.RunJobs();
-    }
+    private static Task Until(Func<bool> done, int timeoutMs = 30000) => Wait.Until(done, timeoutMs);
 
     /// <summary>Runs a change and waits for the session's next settled update.</summary>
     private static async Task Settled(Action change)
