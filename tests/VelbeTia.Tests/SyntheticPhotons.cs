@@ -3,7 +3,7 @@ using PureHDF;
 namespace VelbeTia.Tests;
 
 /// <summary>
-/// Writes photon files in the layout of SPEC §8: left half (x &lt; 2048) lifetime 2 ns, right half
+/// Writes photon files in the photon file layout of README.md: left half (x &lt; 2048) lifetime 2 ns, right half
 /// 4 ns, exponential dt, x and y uniform over 0..4095, count rate rising linearly from 0.5× to 1.5×
 /// photonsPerMs over the file. Fixed seed, so every file with the same arguments is the same.
 /// </summary>

@@ -1,4 +1,4 @@
-// Stand-in for the maker's Dravario.FLIM photon file reader: HDF5 files in the layout of SPEC §8, read with PureHDF.
+// Stand-in for the maker's Dravario.FLIM photon file reader: HDF5 photon files (layout in README.md), read with PureHDF.
 using PureHDF;
 using PureHDF.Selections;
 using PureHDF.VOL.Native;
