@@ -199,7 +199,7 @@ public sealed class ExportService : IExportService
 
     private static unsafe void SaveRgbaPng(string path, int w, int h, byte[] rgba)
     {
-        var bmp = new WriteableBitmap(new PixelSize(w, h), new Vector(96, 96),
+        using var bmp = new WriteableBitmap(new PixelSize(w, h), new Vector(96, 96),
             PixelFormat.Rgba8888, AlphaFormat.Unpremul);
         using (var fb = bmp.Lock())
         {

@@ -59,7 +59,7 @@ namespace VelbeTia.Services
                     for (int i = 0; i < components; i++)
                     {
                         double pa = P0[p * N + 2 * i], ptau = P0[p * N + 2 * i + 1];
-                        if (double.IsNaN(pa) || double.IsNaN(ptau) || double.IsInfinity(ptau) ||
+                        if (!double.IsFinite(pa) || double.IsNaN(ptau) || double.IsInfinity(ptau) ||
                             ptau <= 0 || ptau > maxTau)
                         { ok = false; break; }
                         a += pa;

@@ -76,9 +76,11 @@ namespace VelbeTia.Services
         {
             if (frames.Count == 0) return;
             _lastComponents = components; _lastIterations = iterations;
-            // This is armed before the loop, so session updates fired by the per-frame renders
-            // don't raise staleness while the batch runs.
+            // This is armed before the loop, its flag held raised until the view is restored, so
+            // session updates fired by the per-frame renders don't raise staleness while the batch
+            // runs.
             ArmStaleness();   // a fresh batch supersedes any change-staleness
+            _staleRaised = true;
             var savedOffset = _session.Offset;
             var savedDuration = _session.Duration;
             try
@@ -113,6 +115,7 @@ namespace VelbeTia.Services
             {
                 // Restore the render framing and drawn image; never cancel the restore itself.
                 await _session.RenderFrameAsync(savedOffset, savedDuration, CancellationToken.None);
+                _staleRaised = false;
             }
         }
 

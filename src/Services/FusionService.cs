@@ -62,7 +62,7 @@ public sealed class FusionService : IFusionService
             // Scales the 4096 domain down to the grid; with lumaN 512, x 1000 lands in cell
             // 1000*512/4096 = 125. The unsigned check drops anything that maps out of range.
             int cx = lx[i] * lumaN / Domain, cy = ly[i] * lumaN / Domain;
-            if ((uint)cx < (uint)lumaN && (uint)cy < (uint)lumaN) lumaCounts[cx, cy]++;
+            if ((uint)cx < (uint)lumaN && (uint)cy < (uint)lumaN) lumaCounts[cy, cx]++;
         }
 
         // Chroma buckets (counting sort) by coarse cell
@@ -73,7 +73,7 @@ public sealed class FusionService : IFusionService
             // Must bin exactly like the pass below, or the offsets and cursor writes would overrun
             // or leave gaps.
             int cx = lx[i] * chromaN / Domain, cy = ly[i] * chromaN / Domain;
-            if ((uint)cx < (uint)chromaN && (uint)cy < (uint)chromaN) ccount[cx * chromaN + cy]++;
+            if ((uint)cx < (uint)chromaN && (uint)cy < (uint)chromaN) ccount[cy * chromaN + cx]++;
         }
         var coff = new int[C];
         int total = 0;
@@ -89,7 +89,7 @@ public sealed class FusionService : IFusionService
             int cx = lx[i] * chromaN / Domain, cy = ly[i] * chromaN / Domain;
             if ((uint)cx < (uint)chromaN && (uint)cy < (uint)chromaN)
             {
-                int cellIdx = cx * chromaN + cy;
+                int cellIdx = cy * chromaN + cx;
                 binned[cursor[cellIdx]++] = dts[i];
             }
         }
@@ -104,8 +104,8 @@ public sealed class FusionService : IFusionService
             // Sorts only this cell's slice, which the median estimator reads as an ordered span.
             Array.Sort(binned, off, len);
             var span = new ReadOnlyMemory<uint>(binned, off, len);
-            // cellIdx was built as cx*chromaN+cy, so division and remainder recover the same two
-            // indices.
+            // cellIdx was built as cy*chromaN+cx, so division and remainder give the row and the
+            // column.
             tauLo[cellIdx / chromaN, cellIdx % chromaN] = (float)estimator(span);
         }
 

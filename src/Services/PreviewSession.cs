@@ -14,8 +14,8 @@ namespace VelbeTia.Services;
 
 /// <summary>
 /// The preview's viewing state: opens a photon file, builds the per-pixel data of the current
-/// time window off the UI thread and colours it into bitmaps. Pixel arrays are [ox, oy] of
-/// ImageOrientation.Map; bitmaps draw the first index as rows.
+/// time window off the UI thread and colours it into bitmaps. Pixel arrays are [oy, ox] of
+/// ImageOrientation.Map: rows, then columns, as the bitmaps draw them.
 /// </summary>
 public sealed class PreviewSession : IPreviewSession
 {
@@ -272,7 +272,7 @@ public sealed class PreviewSession : IPreviewSession
             if ((uint)cx >= (uint)n || (uint)cy >= (uint)n) { pixOf[i] = -1; continue; }
             int p = pixOf[i] = cx * n + cy;
             pixCount[p]++;
-            if (!gateIntensity || !gated || (dt >= gate.Min && dt < gate.Max)) intensity[cx, cy]++;
+            if (!gateIntensity || !gated || (dt >= gate.Min && dt < gate.Max)) intensity[cy, cx]++;
         }
         ct.ThrowIfCancellationRequested();
 
@@ -296,7 +296,7 @@ public sealed class PreviewSession : IPreviewSession
                 for (int cy = 0; cy < n; cy++)
                 {
                     int p = cx * n + cy, len = pixCount[p];
-                    if (len > 0) lifetimeNs[cx, cy] = (float)(est(new ReadOnlyMemory<uint>(sorted, pixEnd[p] - len, len)) * ns);
+                    if (len > 0) lifetimeNs[cy, cx] = (float)(est(new ReadOnlyMemory<uint>(sorted, pixEnd[p] - len, len)) * ns);
                 }
                 return est;
             }, _ => { });
@@ -407,7 +407,7 @@ public sealed class PreviewSession : IPreviewSession
             int cx = ox * n / Domain, cy = oy * n / Domain;
             if ((uint)cx >= (uint)n || (uint)cy >= (uint)n) continue;
             int bin = Math.Min(fitChannels - 1, (int)((dt - lo) / width * fitChannels));
-            hist[(cx * n + cy) * fitChannels + bin]++;
+            hist[(cy * n + cx) * fitChannels + bin]++;
         }
         return new PixelDecays(n, n, fitChannels, hist, width * NsPerChannel / fitChannels);
     }

@@ -143,20 +143,24 @@ namespace VelbeTia.ViewModels
             if (string.IsNullOrEmpty(path)) return;
             // The copy and file write run off the UI thread so a large map does not freeze the
             // dialog.
-            await Task.Run(() =>
+            try
             {
-                // TauNs is indexed [y, x], so dimension 0 is the height and dimension 1 the width.
-                int h = r.TauNs.GetLength(0), w = r.TauNs.GetLength(1);
-                // Flattened row-major, as the writer expects; for example a 256×128 map becomes
-                // 32768 floats with pixel (x, y) at y*256+x.
-                var tau = new float[w * h];
-                for (int y = 0; y < h; y++)
-                    for (int x = 0; x < w; x++)
-                        tau[y * w + x] = r.TauNs[y, x];
-                using var wr = new TiffWriter(path, "VelbeTia fit");
-                wr.AddPageFloat32(w, h, tau, "fit tau (ns)");
-            });
-            Status = "Exported → " + path;
+                await Task.Run(() =>
+                {
+                    // TauNs is indexed [y, x], so dimension 0 is the height and dimension 1 the width.
+                    int h = r.TauNs.GetLength(0), w = r.TauNs.GetLength(1);
+                    // Flattened row-major, as the writer expects; for example a 256×128 map becomes
+                    // 32768 floats with pixel (x, y) at y*256+x.
+                    var tau = new float[w * h];
+                    for (int y = 0; y < h; y++)
+                        for (int x = 0; x < w; x++)
+                            tau[y * w + x] = r.TauNs[y, x];
+                    using var wr = new TiffWriter(path, "VelbeTia fit");
+                    wr.AddPageFloat32(w, h, tau, "fit tau (ns)");
+                });
+                Status = "Exported → " + path;
+            }
+            catch (Exception ex) { Status = "Export failed: " + ex.Message; }
         }
     }
 }

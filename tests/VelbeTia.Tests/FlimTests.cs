@@ -95,6 +95,29 @@ public class FlimTests
     }
 
     [AvaloniaFact]
+    public async Task FusionService_draws_x_as_columns()
+    {
+        // Photons only in the left quarter (x < 1024), over every y.
+        var rnd = new Random(3);
+        const int n = 200_000;
+        var x = new ushort[n]; var y = new ushort[n]; var dt = new ushort[n];
+        for (int i = 0; i < n; i++) { x[i] = (ushort)rnd.Next(1024); y[i] = (ushort)rnd.Next(4096); dt[i] = (ushort)rnd.Next(1, 200); }
+        using var denoise = new DenoiseService();
+
+        using var bmp = (await new FusionService(denoise).RenderAsync(new FrameData(x, y, dt), new AiSettings(),
+            default, (0, 0), (0, 0), null))!;
+
+        int size = bmp.PixelSize.Width, left = 0, elsewhere = 0;
+        using var fb = bmp.Lock();
+        for (int r = 0; r < size; r++)
+            for (int c = 0; c < size; c++)
+                if (System.Runtime.InteropServices.Marshal.ReadInt32(fb.Address + r * fb.RowBytes + c * 4) != 0)
+                    if (c < size / 4) left++; else elsewhere++;
+        Assert.True(left > size * size / 8);
+        Assert.Equal(0, elsewhere);
+    }
+
+    [AvaloniaFact]
     public async Task DenoiseService_with_the_shipped_model_returns_the_3x3_mean()
     {
         var counts = new int[5, 6];

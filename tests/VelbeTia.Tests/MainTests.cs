@@ -85,6 +85,44 @@ public class MainTests
         await Settled(() => Session.Binning = binning);
     }
 
+    private sealed class SaveTo(string path) : IFileDialogService
+    {
+        public string Path { get; set; } = path;
+        public Task<string?> OpenPhotonFileAsync() => Task.FromResult<string?>(null);
+        public Task<string?> SaveExportFileAsync(string suggestedName) => Task.FromResult<string?>(Path);
+    }
+
+    [AvaloniaFact]
+    public async Task Fit_dialog_enables_export_after_a_fit_and_reports_a_failed_export()
+    {
+        var fit = Ioc.Default.GetRequiredService<IFitService>();
+        await Open(SyntheticPhotons.NewFile());
+        var binning = Session.Binning;
+        fit.ClearCache();
+        await Settled(() => Session.Binning = 64);
+        var dialog = new SaveTo(Path.Combine(Directory.CreateTempSubdirectory("velbetia-tau").FullName, "tau.tif"));
+        var vm = ActivatorUtilities.CreateInstance<FitDialogViewModel>(Ioc.Default, dialog);
+        try
+        {
+            await vm.RunCommand.ExecuteAsync(null);
+            Assert.True(vm.CanExport);
+            await vm.ExportTauCommand.ExecuteAsync(null);
+            Assert.Equal("Exported → " + dialog.Path, vm.Status);
+            Assert.True(new FileInfo(dialog.Path) is { Exists: true, Length: > 64 * 64 * 4 });
+
+            dialog.Path = Path.Combine(dialog.Path, "not-a-folder", "tau.tif");
+            await vm.ExportTauCommand.ExecuteAsync(null);
+            Assert.StartsWith("Export failed: ", vm.Status);
+        }
+        finally
+        {
+            Session.DisplayMode = DisplayMode.Lifetime;
+            Session.SetFitResult(null!);
+            fit.ClearCache();
+            await Settled(() => Session.Binning = binning);
+        }
+    }
+
     [AvaloniaFact]
     public async Task Export_dialog_writes_each_format_and_asks_for_a_layer()
     {
@@ -116,7 +154,7 @@ public class MainTests
     public async Task Saved_rotation_persists_and_turns_the_next_render()
     {
         await Open(SyntheticPhotons.NewFile());
-        // Left half 2 ns, right half 4 ns: the split follows the first index until the image is turned.
+        // Left half 2 ns, right half 4 ns: the split runs across columns until the image is turned.
         static (double Across, double Along) Split(float[,] tau)
         {
             int n = tau.GetLength(0);
@@ -135,7 +173,7 @@ public class MainTests
         vm.FlipX = vm.FlipY = false;
         await Settled(() => vm.SaveCommand.Execute(null));
         var before = Split((float[,])Session.LifetimeNsData!);
-        Assert.True(before.Across > 1 && before.Along < 0.5);
+        Assert.True(before.Along > 1 && before.Across < 0.5);
         try
         {
             vm.Rotation = 90;
@@ -143,7 +181,7 @@ public class MainTests
             Assert.Contains("\"ImageRotation\": 90", File.ReadAllText(AppDataPaths.ForApp("VelbeTia", "state.json")));
             Assert.Equal("Saved.", vm.Status);
             var after = Split((float[,])Session.LifetimeNsData!);
-            Assert.True(after.Along > 1 && after.Across < 0.5);
+            Assert.True(after.Across > 1 && after.Along < 0.5);
         }
         finally
         {

@@ -77,14 +77,14 @@ public class SessionTests
         Assert.Equal(decay, Session.DecayCounts);
         Assert.Equal(Session.DecayCounts.Length, Session.DecayMaxChannel);
 
-        // Left half (first index below n/2) 2 ns, right half 4 ns, whatever gate the decay histogram set.
+        // Left half (columns below n/2) 2 ns, right half 4 ns, whatever gate the decay histogram set.
         foreach (var estimator in new[] { Estimator.Median, Estimator.Mean })
         {
             Session.Estimator = estimator;
             await Settle();
             var tau = Assert.IsType<float[,]>(Session.LifetimeNsData);
-            var left = Enumerable.Range(0, 32 * 64).Select(i => tau[i / 64, i % 64]);
-            var right = Enumerable.Range(32 * 64, 32 * 64).Select(i => tau[i / 64, i % 64]);
+            var left = Enumerable.Range(0, 32 * 64).Select(i => tau[i % 64, i / 64]);
+            var right = Enumerable.Range(32 * 64, 32 * 64).Select(i => tau[i % 64, i / 64]);
             Assert.InRange(MedianOf(left), 1.7, 2.3);
             Assert.InRange(MedianOf(right), 3.4, 4.6);
         }
@@ -144,8 +144,8 @@ public class SessionTests
             for (int i = 0; i < 256; i++)
                 for (int j = 0; j < 256; j++)
                 {
-                    turn.Map(i * 16 + 8, j * 16 + 8, 4096, ref ox, ref oy);
-                    Assert.Equal(before[i, j], after[ox / 16, oy / 16]);
+                    turn.Map(j * 16 + 8, i * 16 + 8, 4096, ref ox, ref oy);
+                    Assert.Equal(before[i, j], after[oy / 16, ox / 16]);
                 }
             Assert.NotEqual(before.Cast<int>(), after.Cast<int>());
         }
@@ -213,8 +213,8 @@ public class SessionTests
             Session.SetFitResult(result!);
             var tau = Assert.IsType<float[,]>(Session.FitTauNsData);
             Assert.Equal(64, tau.GetLength(0));
-            Assert.InRange(MedianOf(Enumerable.Range(0, 32 * 64).Select(i => tau[i / 64, i % 64])), 1.6, 2.4);
-            Assert.InRange(MedianOf(Enumerable.Range(32 * 64, 32 * 64).Select(i => tau[i / 64, i % 64])), 3.2, 4.8);
+            Assert.InRange(MedianOf(Enumerable.Range(0, 32 * 64).Select(i => tau[i % 64, i / 64])), 1.6, 2.4);
+            Assert.InRange(MedianOf(Enumerable.Range(32 * 64, 32 * 64).Select(i => tau[i % 64, i / 64])), 3.2, 4.8);
             Assert.Equal(result!.MedianTauNs, Session.FitMedianTauNs);
             Assert.True(Session.FitTauHistCounts.Sum() > 0 && Session.FitTauMaxNs > 4);
             Assert.NotSame(Session.LifetimeBitmap, Session.FitBitmap);

@@ -11,10 +11,10 @@ public readonly record struct ImageOrientation(int Rotation, bool FlipX, bool Fl
         if (FlipY) y = m - y;
         switch (((Rotation % 360) + 360) % 360)
         {
-            // Bitmaps draw ox as rows and oy as columns: 90 turns the image clockwise on screen.
-            case 90: ox = y; oy = m - x; break;
+            // Bitmaps draw ox as columns and oy as rows: 90 turns the image clockwise on screen.
+            case 90: ox = m - y; oy = x; break;
             case 180: ox = m - x; oy = m - y; break;
-            case 270: ox = m - y; oy = x; break;
+            case 270: ox = y; oy = m - x; break;
             default: ox = x; oy = y; break;
         }
     }
