@@ -206,7 +206,7 @@ public sealed class ExportService : IExportService
             byte* dst = (byte*)fb.Address;
             int rowBytes = fb.RowBytes;
             for (int y = 0; y < h; y++)
-                Marshal.Copy(rgba, y * w * 4, (IntPtr)((byte*)dst + (long)y * rowBytes), w * 4);
+                Marshal.Copy(rgba, y * w * 4, (IntPtr)(dst + (long)y * rowBytes), w * 4);
         }
         bmp.Save(path);
     }

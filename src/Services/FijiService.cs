@@ -31,8 +31,8 @@ public sealed class FijiService : IFijiService
         // Export the current frame — every layer TIFF — to a temp base then hand the
         // primary stack to ImageJ with a pseudocolour macro.
         var stem = $"ps_preview_{Guid.NewGuid():N}";
-        var basePath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), stem + ".tif");
-        var macro = System.IO.Path.Combine(System.IO.Path.GetTempPath(), stem + ".ijm");
+        var basePath = Path.Combine(Path.GetTempPath(), stem + ".tif");
+        var macro = Path.Combine(Path.GetTempPath(), stem + ".ijm");
 
         await _export.ExportAsync(new ExportRequest
         {
@@ -44,7 +44,7 @@ public sealed class FijiService : IFijiService
 
         var lifetime = ExportWriter.LifetimePath(basePath);
         // Must match the composite suffix and naming in ExportWriter.WriteLayerStacks.
-        var composite = System.IO.Path.Combine(System.IO.Path.GetTempPath(), stem + "_composite.tif");
+        var composite = Path.Combine(Path.GetTempPath(), stem + "_composite.tif");
         // The lifetime file is written only when the frame had lifetime data; otherwise the
         // composite is opened, and it too may be absent if nothing was on screen.
         var toOpen = File.Exists(lifetime) ? lifetime : composite;

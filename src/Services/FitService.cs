@@ -89,8 +89,8 @@ namespace VelbeTia.Services
                 {
                     ct.ThrowIfCancellationRequested();
                     var f = frames[i];
-                    var off = System.TimeSpan.FromMilliseconds(f.StartMs);
-                    var dur = System.TimeSpan.FromMilliseconds(f.DurationMs);
+                    var off = TimeSpan.FromMilliseconds(f.StartMs);
+                    var dur = TimeSpan.FromMilliseconds(f.DurationMs);
                     // Each key is built from the frame's own range, not from the session's current
                     // one, so it matches CurrentKey once the view is moved to that frame.
                     var key = FitCache.Key(_session.FileName ?? "", off.Ticks, dur.Ticks,

@@ -84,8 +84,5 @@ namespace VelbeTia.Services
         {
             lock (_gate) { _lru.Clear(); _map.Clear(); _bytes = 0; }
         }
-
-        void IFrameDataCache.Store(string file, long offsetTicks, long durationTicks, in FrameData data)
-            => Store(file, offsetTicks, durationTicks, in data);
     }
 }

@@ -35,7 +35,7 @@ public sealed class FusionService : IFusionService
         int lumaN = Math.Max(32, s.LumaResolution);
         int chromaN = Math.Max(8, s.ChromaResolution);
 
-        // --- 1) Orient + bin events into luma (for intensity) and chroma (for lifetime) grids
+        // --- Orient + bin events into luma (for intensity) and chroma (for lifetime) grids
         var xs = frame.X;
         var ys = frame.Y;
         var dts = frame.Dt;
@@ -109,10 +109,10 @@ public sealed class FusionService : IFusionService
             tauLo[cellIdx / chromaN, cellIdx % chromaN] = (float)estimator(span);
         }
 
-        // --- 3) Luminance: denoised counts -> percentile-normalized 0..1
+        // --- Luminance: denoised counts -> percentile-normalized 0..1
         var lumaField = BuildLuma(lumaCounts, s, ct);
 
-        // --- 4) Upsample chroma tau to luma resolution (guided-filter sharpened)
+        // --- Upsample chroma tau to luma resolution (guided-filter sharpened)
         float[,] tauHi = s.Upsampling switch
         {
             ChromaUpsampling.Guided => GuidedFilter.GuidedUpsample(
@@ -130,8 +130,7 @@ public sealed class FusionService : IFusionService
         // cell lifetimes.
         if (lifetimeRange.Max <= lifetimeRange.Min)
         {
-            (var low, var high) = PercentileRangeTau(tauLo, ccount, chromaN);
-            range = (low, high);
+            range = PercentileRangeTau(tauLo, ccount, chromaN);
         }
         else
         {
@@ -212,15 +211,15 @@ public sealed class FusionService : IFusionService
         return rawMax;
     }
 
-    private static (double L, double H) PercentileRangeTau(float[,] tauLo, int[] ccount, int C)
+    private static (double L, double H) PercentileRangeTau(float[,] tauLo, int[] ccount, int chromaN)
     {
         double lo = double.MaxValue, hi = double.MinValue;
-        for (int i = 0; i < C * C; i++)
+        for (int i = 0; i < chromaN * chromaN; i++)
         {
             // Empty cells and non-positive lifetimes are excluded, so blank areas do not stretch
             // the range.
             if (ccount[i] <= 0) continue;
-            double v = tauLo[i / C, i % C];
+            double v = tauLo[i / chromaN, i % chromaN];
             if (v <= 0) continue;
             if (v < lo) lo = v;
             if (v > hi) hi = v;
@@ -233,10 +232,10 @@ public sealed class FusionService : IFusionService
         double span = hi - lo;
         long total = 0;
 
-        for (int i = 0; i < C * C; i++)
+        for (int i = 0; i < chromaN * chromaN; i++)
         {
             if (ccount[i] <= 0) continue;
-            double v = tauLo[i / C, i % C];
+            double v = tauLo[i / chromaN, i % chromaN];
             if (v <= 0) continue;
             int b = (int)((v - lo) / span * (bins - 1));
             if (b < 0) b = 0;

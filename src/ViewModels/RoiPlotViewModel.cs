@@ -155,7 +155,7 @@ public partial class RoiPlotViewModel : ViewModelBase
             new()
             {
                 Points = points,
-                Color = (Color)"#E0503C",
+                Color = "#E0503C",
                 StrokeWidth = 1.0,
                 Style = PlotItemStyle.Line
             }

@@ -47,7 +47,7 @@ public partial class TimelineViewModel : ViewModelBase
 
     public AvaloniaList<IPlotOverlay> Overlays { get; }
 
-    public System.Func<double, string> TimeAxisFormatter { get; } =
+    public Func<double, string> TimeAxisFormatter { get; } =
         (double s) =>
         {
             // Negative axis values show as 0:00; hours appear only from one hour up.
