@@ -165,10 +165,10 @@ public sealed class ExportService : IExportService
                 break;
             case ExportFormat.PerFrameTiff:
             {
-                var dir = System.IO.Path.GetDirectoryName(req.OutputPath) ?? ".";
-                var name = System.IO.Path.GetFileNameWithoutExtension(req.OutputPath);
+                var dir = Path.GetDirectoryName(req.OutputPath) ?? ".";
+                var name = Path.GetFileNameWithoutExtension(req.OutputPath);
                 for (int i = 0; i < frames.Count; i++)
-                    ExportWriter.WriteLayerStacks(System.IO.Path.Combine(dir, $"{name}_f{i + 1:D4}.tif"),
+                    ExportWriter.WriteLayerStacks(Path.Combine(dir, $"{name}_f{i + 1:D4}.tif"),
                         new[] { frames[i] }, req.Layers);
                 break;
             }
@@ -180,8 +180,8 @@ public sealed class ExportService : IExportService
 
     private static void WritePng(ExportRequest req, IReadOnlyList<FrameLayers> frames)
     {
-        var dir = System.IO.Path.GetDirectoryName(req.OutputPath) ?? ".";
-        var name = System.IO.Path.GetFileNameWithoutExtension(req.OutputPath);
+        var dir = Path.GetDirectoryName(req.OutputPath) ?? ".";
+        var name = Path.GetFileNameWithoutExtension(req.OutputPath);
         for (int i = 0; i < frames.Count; i++)
         {
             var f = frames[i];
@@ -192,7 +192,7 @@ public sealed class ExportService : IExportService
             // A single frame is written to the exact requested path; several get numbered names
             // beside it.
             string path = frames.Count == 1 ? req.OutputPath
-                : System.IO.Path.Combine(dir, $"{name}_f{i + 1:D4}.png");
+                : Path.Combine(dir, $"{name}_f{i + 1:D4}.png");
             SaveRgbaPng(path, f.Width, f.Height, rgba);
         }
     }

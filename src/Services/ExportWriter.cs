@@ -21,14 +21,14 @@ public static class ExportWriter
     public static IReadOnlyList<string> WriteLayerStacks(string outputPath,
         IReadOnlyList<FrameLayers> frames, ExportLayers layers)
     {
-        var dir = System.IO.Path.GetDirectoryName(outputPath) ?? ".";
-        var name = System.IO.Path.GetFileNameWithoutExtension(outputPath);
+        var dir = Path.GetDirectoryName(outputPath) ?? ".";
+        var name = Path.GetFileNameWithoutExtension(outputPath);
         var written = new List<string>();
         // Files are written in the fixed order of LayerFiles, and only for flags set in layers.
         foreach (var (kind, suffix) in LayerFiles)
         {
             if (!layers.HasFlag(kind)) continue;
-            var path = System.IO.Path.Combine(dir, $"{name}_{suffix}.tif");
+            var path = Path.Combine(dir, $"{name}_{suffix}.tif");
             WriteStack(path, frames, kind, written);
         }
         return written;
@@ -50,9 +50,9 @@ public static class ExportWriter
     /// on frames having lifetime data.
     /// </summary>
     public static string LifetimePath(string outputPath)
-        => System.IO.Path.Combine(
-            System.IO.Path.GetDirectoryName(outputPath) ?? ".",
-            System.IO.Path.GetFileNameWithoutExtension(outputPath) + "_lifetime-ns.tif");
+        => Path.Combine(
+            Path.GetDirectoryName(outputPath) ?? ".",
+            Path.GetFileNameWithoutExtension(outputPath) + "_lifetime-ns.tif");
 
     private static void WriteStack(string path, IReadOnlyList<FrameLayers> frames,
         ExportLayers layer, List<string> written)

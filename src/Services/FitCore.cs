@@ -16,7 +16,7 @@ namespace VelbeTia.Services
         /// <param name="progress">0..1 coarse progress (cooperative; fire-and-forget).</param>
         public static FitResult Run(PixelDecays pd, int components, int iterations,
                                     IProgress<double>? progress = null,
-                                    System.Threading.CancellationToken ct = default)
+                                    CancellationToken ct = default)
         {
             // Rejects a zero or negative count before sizing the parameter array, since N = 2 *
             // components would otherwise be zero or negative.

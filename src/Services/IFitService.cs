@@ -17,7 +17,7 @@ public interface IFitService
     /// <summary>
     /// Takes the frame list explicitly and returns no FitResult to the caller.
     /// </summary>
-    Task FitAllFramesAsync(System.Collections.Generic.IReadOnlyList<VelbeTia.Models.Frame> frames,
+    Task FitAllFramesAsync(IReadOnlyList<VelbeTia.Models.Frame> frames,
         int components, int iterations, IProgress<double>? progress = null, CancellationToken ct = default);
 
     // Cached result for the current frame and fit request, or null.
